@@ -209,7 +209,7 @@ namespace Garrolor.Tools.NCCollector.GRPC
             {
                 // A missing or unreadable file makes the whole response fail, and the axis list
                 // stays empty.
-                response.FileContent = File.ReadAllText(@"C:\ProgramData\Garrolor\NC Collector\RotaryTableCal.xml");
+                response.FileContent = File.ReadAllText(Path.Combine(NCParams.AppFolder, "RotaryTableCal.xml"));
                 response.CalibratedRotaryAxes.Add(new CalibratedAxis { AxisName = "B", KinematicsType = KinematicsTypes.Ms, X = 1.001, Y = 1.001, Z = 1.001, I = .001, J = .999, K = .001 });
                 response.CalibratedRotaryAxes.Add(new CalibratedAxis { AxisName = "C", KinematicsType = KinematicsTypes.Jeromt, X = 1.001, Y = 2.002, Z = 3.003, I = .001, J = .001, K = .999 });
                 response.IsSuccess = true;
