@@ -77,16 +77,18 @@ namespace Garrolor.Tools.NCCollector
         }
 
         /// <summary>
-        /// Waits for a change signal, then tries to move every pending file. Files that are still
-        /// locked or incomplete stay in the set and are tried again on the next signal.
+        /// Waits for a change signal, or an hour at most, then runs the daily delete pass and tries
+        /// to move every pending file. Files that are still locked or incomplete stay in the set and
+        /// are tried again on the next wake.
         /// </summary>
         private void Loop()
         {
             while (true)
             {
-                _resetEvent.WaitOne();
+                _resetEvent.WaitOne(TimeSpan.FromHours(1));
                 // Lets a burst of write events settle before the pending set is copied.
                 Task.Delay(500).Wait();
+                AutoDelete();
 
                 List<string> removeFiles = new List<string>();
                 lock (_changedList)
@@ -347,12 +349,13 @@ namespace Garrolor.Tools.NCCollector
 
         private void OnFileChanged(object sender, FileSystemEventArgs e)
         {
-            // A changed directory yields the Directory attribute alone, so it is skipped. If the
-            // file was deleted before this check, GetAttributes throws on the watcher thread.
-            if (e.ChangeType != WatcherChangeTypes.Changed || File.GetAttributes(e.FullPath) == FileAttributes.Directory) return;
-
+            // A file that is gone again by now (a temporary file) simply returns before its
+            // attributes are read.
             string file = e.FullPath;
             if (!File.Exists(file)) return;
+
+            // A changed directory yields the Directory attribute alone, so it is skipped.
+            if (e.ChangeType != WatcherChangeTypes.Changed || File.GetAttributes(e.FullPath) == FileAttributes.Directory) return;
 
             bool isAnyChanged = false;
 
@@ -381,7 +384,8 @@ namespace Garrolor.Tools.NCCollector
         private async void OnAppSettingsSaved(NCCSettings oldSettings, NCCSettings newSettings)
         {
             if (newSettings.MonitoringFileTypes != oldSettings.MonitoringFileTypes ||
-                newSettings.MonitoringDirectory != oldSettings.MonitoringDirectory)
+                newSettings.MonitoringDirectory != oldSettings.MonitoringDirectory ||
+                newSettings.IncludeSubdirectories != oldSettings.IncludeSubdirectories)
             {
                 Watch();
             }
