@@ -272,6 +272,8 @@ namespace Garrolor.Tools.NCCollector
                     ExceptionHandler.ThrowException(portOccupied
                         ? string.Format(Resources.strError_PortOccupied, NCCSettings.Instance.ListeningPort)
                         : string.Format(Resources.strError_CannotStartService, errMsg), true);
+                    // The failed host is released, so the next start builds a new one.
+                    await StopServiceAsync();
                 }
                 else
                 {
@@ -324,7 +326,8 @@ namespace Garrolor.Tools.NCCollector
             try 
             {
                 // Opening with exclusive access fails with an IOException while the writer still
-                // holds the file. That failure counts as "not finished yet".
+                // holds the file, and a read-only file fails with UnauthorizedAccessException. Both
+                // count as "not finished yet".
                 fileStream = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                 streamReader = new StreamReader(fileStream);
                 byte[] byteArray = new byte[Math.Min(ReadSize, fileStream.Length)];
@@ -337,6 +340,10 @@ namespace Garrolor.Tools.NCCollector
                 return Regex.IsMatch(content, @"[\r|\n]+9 \d+$");
             }
             catch (IOException)
+            {
+                return false;
+            }
+            catch (UnauthorizedAccessException)
             {
                 return false;
             }

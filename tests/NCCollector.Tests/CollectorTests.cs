@@ -215,22 +215,30 @@ namespace NCCollector.Tests
         }
 
         [Fact]
-        public void StartTellsAPortHeldByAnotherListenerApart()
+        public async Task StartTellsAPortHeldByAnotherListenerApartAndCanBeTriedAgain()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var listener = new TcpListener(IPAddress.Loopback, NCCSettings.Instance.ListeningPort);
             listener.Start();
-            var host = new NCCServiceHost("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            var host = new NCCServiceHost("127.0.0.1", NCCSettings.Instance.ListeningPort);
             try
             {
                 Assert.False(host.Start(out bool portOccupied, out string errMsg));
                 Assert.True(portOccupied);
                 Assert.NotEmpty(errMsg);
+
+                await LoadAsync();
+                Assert.True(_viewModel.StartServiceCmd.CanExecute(null));
+                Assert.False(_viewModel.StopServiceCmd.CanExecute(null));
             }
             finally
             {
                 host.Dispose();
                 listener.Stop();
             }
+
+            // Once the port is free, the next start goes through.
+            await (Task)typeof(MainWindowViewModel).GetMethod("StartServiceAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_viewModel, null);
+            Assert.True(_viewModel.StopServiceCmd.CanExecute(null));
         }
 
         [Fact]
