@@ -147,6 +147,14 @@ namespace NCCollector.Tests
                 Assert.Equal("G1 X0\n9 1\n", response.FileData.ToStringUtf8());
                 Assert.True(WaitFor(() => File.Exists(journal + ".handled") && !File.Exists(journal)));
             }
+
+            // A client that leaves part way through a journal leaves every journal unlocked.
+            for (int i = 1; i <= 3; i++) File.WriteAllBytes(Path.Combine(NCParams.JournalFolder, $"2026010100000000{i}.cna"), new byte[4 << 20]);
+            using (var call = client.GetJournals())
+            {
+                await call.ResponseHeadersAsync;
+            }
+            Assert.True(WaitFor(() => Directory.GetFiles(NCParams.JournalFolder).All(NCApplication.IsFileReady)));
         }
 
         [Fact]

@@ -55,6 +55,8 @@ namespace Garrolor.Tools.NCCollector.GRPC
                 long index = 0;
                 while (!context.CancellationToken.IsCancellationRequested)
                 {
+                    // Server shutdown also ends a call that is waiting for files.
+                    if (m_cancellationToken.IsCancellationRequested) throw new Exception("Server is closed");
                     var journalFiles = NCApplication.SearchFiles(NCParams.JournalFolder, "*.cna", _settings.IncludeSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                     if (journalFiles.Any())
                     {
@@ -97,7 +99,7 @@ namespace Garrolor.Tools.NCCollector.GRPC
                                 File.Move(journalFile, destFile);
                                 destFile = null; // 釋放記憶體
                             }
-                            catch { }
+                            catch { NCApplication.CloseFile(ref fs, false); }
                         }
                     }
                     // Cancelling the call makes this delay throw, so the method leaves through the
@@ -167,8 +169,8 @@ namespace Garrolor.Tools.NCCollector.GRPC
                 response.IsSuccess = true;
                 response.ErrInfo = string.Empty;
                 // The event is raised asynchronously only after a complete upload, so handlers run
-                // off the RPC thread; the file may still be open here until the finally block
-                // closes it.
+                // off the RPC thread; the file is flushed and closed first, so they read it whole.
+                NCApplication.CloseFile(ref fs);
                 PCDReportReceived?.BeginInvoke(destFile, null, null);
                 destFile = null; // 釋放記憶體
             }
