@@ -119,7 +119,7 @@ namespace Garrolor.Tools.NCCollector.Helpers {
                 var ip = value?.ToLower();
                 // Null, blank, "localhost" and any casing of "any" all collapse to "Any"; for
                 // example "LocalHost" is stored as "Any", not as a loopback address.
-                if (string.IsNullOrWhiteSpace(ip) || ip == "localhost" || ip == "Any".ToLower())
+                if (string.IsNullOrWhiteSpace(ip) || ip == "localhost" || ip == "any")
                     ip = "Any";
                 if (_listeningIP != ip) { _listeningIP = ip; RaisePropertyChanged("ListeningIP"); }
             }

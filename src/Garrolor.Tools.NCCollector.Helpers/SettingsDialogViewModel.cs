@@ -50,7 +50,7 @@ namespace Garrolor.Tools.NCCollector.Helpers {
             get => _selectedIP;
             set {
                 string ip = value?.ToLower();
-                if (string.IsNullOrWhiteSpace(ip) || ip == "localhost" || ip == "Any".ToLower())
+                if (string.IsNullOrWhiteSpace(ip) || ip == "localhost" || ip == "any")
                     ip = "Any";
                 if (_selectedIP != ip) { _selectedIP = ip; RaisePropertyChanged("SelectedIP"); }
             }
