@@ -321,7 +321,6 @@ namespace Garrolor.Tools.NCCollector
         private bool CheckJournalFile(string filePath)
         {
             FileStream fileStream = null;
-            StreamReader streamReader = null;
 
             try 
             {
@@ -329,7 +328,6 @@ namespace Garrolor.Tools.NCCollector
                 // holds the file, and a read-only file fails with UnauthorizedAccessException. Both
                 // count as "not finished yet".
                 fileStream = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-                streamReader = new StreamReader(fileStream);
                 byte[] byteArray = new byte[Math.Min(ReadSize, fileStream.Length)];
                 fileStream.Seek(-byteArray.Length, SeekOrigin.End);
                 fileStream.Read(byteArray, 0, byteArray.Length);
@@ -349,7 +347,6 @@ namespace Garrolor.Tools.NCCollector
             }
             finally
             {
-                if (streamReader != null) streamReader.Close();
                 if (fileStream != null) fileStream.Close();
             }
         }
