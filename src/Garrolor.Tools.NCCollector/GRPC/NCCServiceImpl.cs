@@ -50,14 +50,14 @@ namespace Garrolor.Tools.NCCollector.GRPC
             try
             {
                 var response = new GetJournalsResponse();
-                var _settings = NCCSettings.Instance;
+                var settings = NCCSettings.Instance;
                 var readBuffer = new byte[1048576];
                 long index = 0;
                 while (!context.CancellationToken.IsCancellationRequested)
                 {
                     // Server shutdown also ends a call that is waiting for files.
                     if (m_cancellationToken.IsCancellationRequested) throw new Exception("Server is closed");
-                    var journalFiles = NCApplication.SearchFiles(NCParams.JournalFolder, "*.cna", _settings.IncludeSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                    var journalFiles = NCApplication.SearchFiles(NCParams.JournalFolder, "*.cna", settings.IncludeSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                     if (journalFiles.Any())
                     {
                         foreach (var journalFile in journalFiles)
@@ -108,7 +108,7 @@ namespace Garrolor.Tools.NCCollector.GRPC
                     journalFiles = null; // 釋放記憶體
                 }
                 response = null; // 釋放記憶體
-                _settings = null; // 釋放記憶體
+                settings = null; // 釋放記憶體
                 readBuffer = null; // 釋放記憶體
             }
             catch (Exception ex)
