@@ -113,7 +113,7 @@ namespace Garrolor.Tools.NCCollector
                         NCParams.JournalFolder,
                         DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".cna");
 
-                    if (newPath.Equals(file, StringComparison.OrdinalIgnoreCase)) continue; //<< Aready in correct path
+                    if (newPath.Equals(file, StringComparison.OrdinalIgnoreCase)) continue; //<< Already in correct path
 
                     try
                     {
